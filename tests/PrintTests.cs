@@ -40,7 +40,7 @@ namespace Lanlafen.Tests
         [Fact]
         public void QueuedTicketPrintsOnItsPrinterAndIsAcknowledged()
         {
-            WriteConfig("{\"url\":\"" + Url + "\",\"agentToken\":\"" + Token + "\"}");
+            WriteConfig(Site(Token));
             var text = "Kitchen ticket " + Guid.NewGuid().ToString("N");
             var id = Queue("Kitchen", "Table 4\\n" + text);
             OnUiThread(() =>

@@ -20,7 +20,7 @@ namespace Lanlafen.Tests
         [Fact]
         public void DialogRefusesHttp_SavesEncrypted_RestartsAgent_MovesOnlyOnUrlChange()
         {
-            WriteConfig("{\"url\":\"" + Url + "\"}");
+            WriteConfig(Site());
             OnUiThread(() =>
             {
                 var f = Start();
@@ -70,7 +70,7 @@ namespace Lanlafen.Tests
         [Fact]
         public void TrayCheckboxSetsAndRemovesTheRunValue()
         {
-            WriteConfig("{\"url\":\"" + Url + "\"}");
+            WriteConfig(Site());
             OnUiThread(() =>
             {
                 var f = Start();

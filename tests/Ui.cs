@@ -31,6 +31,7 @@ namespace Lanlafen.Tests
         }
 
         protected static void WriteConfig(string json) => File.WriteAllText(ConfigFile, json);
+        protected static string Site(string token = "") => "{\"url\":\"" + Url + "\",\"agentToken\":\"" + token + "\"}";
 
         // Mono's WinForms marshals to the first thread that made a synchronization context, so
         // every test runs on one STA thread, as the program runs on its Main thread.

@@ -11,7 +11,7 @@ namespace Lanlafen.Tests
         [Fact]
         public void StartShowsBarTrayAndDashboard()
         {
-            WriteConfig("{\"url\":\"" + Url + "\"}");
+            WriteConfig(Site());
             OnUiThread(() =>
             {
                 var f = Start();
@@ -25,7 +25,7 @@ namespace Lanlafen.Tests
         [Fact]
         public void TitleFollowsHistoryReloadAndHome()
         {
-            WriteConfig("{\"url\":\"" + Url + "\"}");
+            WriteConfig(Site());
             OnUiThread(() =>
             {
                 var f = Start();
@@ -57,7 +57,7 @@ namespace Lanlafen.Tests
         [Fact]
         public void OffSiteNavigationIsCancelledAndSameSitePopupStaysInView()
         {
-            WriteConfig("{\"url\":\"" + Url + "\"}");
+            WriteConfig(Site());
             OnUiThread(() =>
             {
                 var f = Start();
@@ -88,7 +88,7 @@ namespace Lanlafen.Tests
         [Fact]
         public void FullScreenToggles_IsSaved_AndAppliesAtStart()
         {
-            WriteConfig("{\"url\":\"" + Url + "\"}");
+            WriteConfig(Site());
             OnUiThread(() =>
             {
                 var f = Start();
@@ -123,7 +123,7 @@ namespace Lanlafen.Tests
         [Fact]
         public void CloseAsks_NoHidesToTray_CancelKeeps_YesExits()
         {
-            WriteConfig("{\"url\":\"" + Url + "\",\"agentToken\":\"" + Token + "\"}");
+            WriteConfig(Site(Token));
             OnUiThread(() =>
             {
                 var f = Start();
