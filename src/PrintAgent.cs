@@ -18,6 +18,7 @@ namespace Lanlafen
     {
         // (النص، هل هو خطأ) — يُرفع عند تغيّر الحالة فقط
         public event Action<string, bool> Status;
+        const string Unreachable = "تعذّر الاتصال بالخادم — ستُعاد المحاولة";
         CancellationTokenSource cts;
         string last;
         bool lastError;
@@ -48,7 +49,7 @@ namespace Lanlafen
             try { jobs = new JavaScriptSerializer().Deserialize<object[]>(Request(url + "/api/print-agent/jobs", token, null)); }
             catch (WebException e) when ((e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
             { Report("رمز جهاز الطباعة مرفوض — أنشئ رمزاً جديداً", true, ct); return; }
-            catch { Report("تعذّر الاتصال بالخادم — ستُعاد المحاولة", true, ct); return; }
+            catch { Report(Unreachable, true, ct); return; }
             if (last == null || lastError) Report("الطباعة المباشرة تعمل", false, ct);
             foreach (Dictionary<string, object> job in jobs)
             {
@@ -59,7 +60,7 @@ namespace Lanlafen
                 try { Print(printer, job.TryGetValue("text", out object t) ? t as string ?? "" : ""); }
                 catch { Report("تعذّرت الطباعة على " + (printer == "" ? "الطابعة الافتراضية" : printer), true, ct); continue; }
                 try { Request(url + "/api/print-agent/jobs/" + Uri.EscapeDataString(id) + "/done", token, ""); }
-                catch { Report("تعذّر الاتصال بالخادم — ستُعاد المحاولة", true, ct); return; }
+                catch { Report(Unreachable, true, ct); return; }
                 Report("طُبع الطلب " + id, false, ct);
             }
         }

@@ -20,8 +20,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { AdditionalBrowserArguments = additionalBrowserArguments; }
-        public string AdditionalBrowserArguments { get; set; }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { }
     }
 
     public class CoreWebView2Environment
@@ -167,7 +166,7 @@ namespace Microsoft.Web.WebView2.WinForms
             page.Controls.Add(new Label { Text = heading, AutoSize = true, Font = new Font(Font.FontFamily, 14f) });
             foreach (var l in links)
             {
-                var link = new LinkLabel { Text = l.Item2 == "" ? l.Item1 : l.Item2, AutoSize = true, Tag = l.Item1 };
+                var link = new LinkLabel { Text = l.Item2 == "" ? l.Item1 : l.Item2, AutoSize = true };
                 link.LinkClicked += (s, e) => CoreWebView2.Click(l.Item1, l.Item3);
                 page.Controls.Add(link);
             }
