@@ -40,16 +40,13 @@ namespace Lanlafen.Tests
         [Fact]
         public void QueuedTicketPrintsOnItsPrinterAndIsAcknowledged()
         {
-            WriteConfig(Site(Token));
             var text = "Kitchen ticket " + Guid.NewGuid().ToString("N");
             var id = Queue("Kitchen", "Table 4\\n" + text);
-            OnUiThread(() =>
+            WithWindow(Token, f =>
             {
-                var f = Start();
                 Assert.True(Until(() => Printed("Kitchen", text), 30000), "no PDF on Kitchen");
                 Assert.True(Until(() => Field<NotifyIcon>(f, "tray").Text.EndsWith("طُبع الطلب " + id)), Field<NotifyIcon>(f, "tray").Text);
                 Assert.DoesNotContain("\"id\": " + id + ",", Pending());
-                Quit(f);
             });
         }
 

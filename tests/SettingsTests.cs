@@ -20,10 +20,8 @@ namespace Lanlafen.Tests
         [Fact]
         public void DialogRefusesHttp_SavesEncrypted_RestartsAgent_MovesOnlyOnUrlChange()
         {
-            WriteConfig(Site());
-            OnUiThread(() =>
+            WithWindow("", f =>
             {
-                var f = Start();
                 var title = Field<Label>(f, "pageTitle");
                 var tray = Field<NotifyIcon>(f, "tray");
                 Field<WebView2>(f, "web").CoreWebView2.Navigate(Url + "/orders");
@@ -46,7 +44,6 @@ namespace Lanlafen.Tests
                 WhenDialogs(Fill(Token, "https://localhost:8444"));
                 TrayItem(f, "إعدادات").PerformClick();
                 Assert.True(Until(() => title.Text == "لوحة المطعم" && tray.Text.Contains("تعمل")), title.Text + " / " + tray.Text);
-                Quit(f);
             });
         }
 
@@ -70,10 +67,8 @@ namespace Lanlafen.Tests
         [Fact]
         public void TrayCheckboxSetsAndRemovesTheRunValue()
         {
-            WriteConfig(Site());
-            OnUiThread(() =>
+            WithWindow("", f =>
             {
-                var f = Start();
                 var item = (ToolStripMenuItem)TrayItem(f, "التشغيل مع ويندوز");
                 var command = "\"" + Application.ExecutablePath + "\"";
                 Func<bool> set = () => { using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) return k.GetValueNames().Any(n => (k.GetValue(n) as string) == command); };
@@ -83,7 +78,6 @@ namespace Lanlafen.Tests
                 Assert.True(set() && item.Checked);
                 item.PerformClick();
                 Assert.False(set() || item.Checked);
-                Quit(f);
             });
         }
 

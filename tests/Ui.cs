@@ -83,6 +83,17 @@ namespace Lanlafen.Tests
             return f;
         }
 
+        /// <summary>Starts the window against the stand-in server with the token, runs the body, and always quits.</summary>
+        protected static void WithWindow(string token, Action<MainForm> body)
+        {
+            WriteConfig(Site(token));
+            OnUiThread(() =>
+            {
+                var f = Start();
+                try { body(f); } finally { Quit(f); }
+            });
+        }
+
         protected static void Quit(MainForm f)
         {
             f.GetType().GetField("quitting", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, true);

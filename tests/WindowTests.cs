@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
@@ -11,24 +10,19 @@ namespace Lanlafen.Tests
         [Fact]
         public void StartShowsBarTrayAndDashboard()
         {
-            WriteConfig(Site());
-            OnUiThread(() =>
+            WithWindow("", f =>
             {
-                var f = Start();
                 Assert.Equal("لوحة المطعم", Field<Label>(f, "pageTitle").Text);
                 Assert.Equal(8, Field<Panel>(f, "bar").Controls.OfType<Panel>().Sum(p => p.Controls.Count));
                 Assert.True(Field<NotifyIcon>(f, "tray").Visible);
-                Quit(f);
             });
         }
 
         [Fact]
         public void TitleFollowsHistoryReloadAndHome()
         {
-            WriteConfig(Site());
-            OnUiThread(() =>
+            WithWindow("", f =>
             {
-                var f = Start();
                 var title = Field<Label>(f, "pageTitle");
                 Button back = Field<Button>(f, "backBtn"), fwd = Field<Button>(f, "fwdBtn");
                 Assert.False(back.Enabled);
@@ -50,17 +44,14 @@ namespace Lanlafen.Tests
                 Assert.True(Until(() => title.Text == "الطلبات"));
                 BarButton(f, "لوحة المطعم").PerformClick();
                 Assert.True(Until(() => title.Text == "لوحة المطعم" && back.Enabled));
-                Quit(f);
             });
         }
 
         [Fact]
         public void OffSiteNavigationIsCancelledAndSameSitePopupStaysInView()
         {
-            WriteConfig(Site());
-            OnUiThread(() =>
+            WithWindow("", f =>
             {
-                var f = Start();
                 var web = Field<WebView2>(f, "web");
                 foreach (var uri in new[] { "https://example.org/", "http://localhost:8443/orders", "https://localhost:9443/orders", "tel:+966500000000", "file:///etc/passwd" })
                     web.CoreWebView2.Navigate(uri);
@@ -70,7 +61,6 @@ namespace Lanlafen.Tests
                 var popup = web.Controls[0].Controls.OfType<LinkLabel>().First(l => l.Text == "الطلبات في نافذة جديدة");
                 Call(popup, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(popup.Links[0]));
                 Assert.True(Until(() => Field<Label>(f, "pageTitle").Text == "الطلبات" && web.CoreWebView2.CanGoBack));
-                Quit(f);
             });
         }
 
@@ -88,10 +78,8 @@ namespace Lanlafen.Tests
         [Fact]
         public void FullScreenToggles_IsSaved_AndAppliesAtStart()
         {
-            WriteConfig(Site());
-            OnUiThread(() =>
+            WithWindow("", f =>
             {
-                var f = Start();
                 var item = (ToolStripMenuItem)TrayItem(f, "ملء الشاشة");
                 Assert.Equal(FormBorderStyle.Sizable, f.FormBorderStyle);
                 Key(f, Keys.F11);
@@ -114,19 +102,17 @@ namespace Lanlafen.Tests
                 Assert.True(Until(() => f.WindowState != FormWindowState.Minimized));
                 Key(f, Keys.F11);
                 Quit(f);
-                f = Start();
-                Assert.True(f.FormBorderStyle == FormBorderStyle.None && ((ToolStripMenuItem)TrayItem(f, "ملء الشاشة")).Checked);
-                Quit(f);
+                var again = Start();
+                try { Assert.True(again.FormBorderStyle == FormBorderStyle.None && ((ToolStripMenuItem)TrayItem(again, "ملء الشاشة")).Checked); }
+                finally { Quit(again); }
             });
         }
 
         [Fact]
         public void CloseAsks_NoHidesToTray_CancelKeeps_YesExits()
         {
-            WriteConfig(Site(Token));
-            OnUiThread(() =>
+            WithWindow(Token, f =>
             {
-                var f = Start();
                 WhenDialogs(_ => "No");
                 f.Close();
                 Assert.True(Until(() => !f.Visible) && !f.IsDisposed);
@@ -140,7 +126,6 @@ namespace Lanlafen.Tests
                 Assert.True(Until(() => f.IsDisposed));
                 Assert.Null(Field<object>(Field<PrintAgent>(f, "agent"), "cts"));
                 Assert.False(Field<NotifyIcon>(f, "tray").Visible);
-                Field<NotifyIcon>(f, "tray").Dispose();
             });
         }
     }
