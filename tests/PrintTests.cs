@@ -40,7 +40,8 @@ namespace Lanlafen.Tests
         [Fact]
         public void QueuedTicketPrintsOnItsPrinterAndIsAcknowledged()
         {
-            var text = "Kitchen ticket " + Guid.NewGuid().ToString("N");
+            // أرقام فقط: pdftotext يعيد «ff» في بعض الخطوط حرفاً مركّباً
+            var text = "Kitchen ticket " + DateTime.Now.Ticks;
             var id = Queue("Kitchen", "Table 4\\n" + text);
             WithWindow(Token, f =>
             {

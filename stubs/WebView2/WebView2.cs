@@ -7,6 +7,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -31,12 +32,15 @@ namespace Microsoft.Web.WebView2.Core
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
             var folder = browserExecutableFolder ?? Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER");
-            return Task.Run(() =>
+            // Posted to the caller's message loop, so the task is never complete when it is awaited.
+            var done = new TaskCompletionSource<CoreWebView2Environment>();
+            (SynchronizationContext.Current ?? new SynchronizationContext()).Post(_ =>
             {
                 if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
-                    throw new WebView2RuntimeNotFoundException("No WebView2 runtime in " + folder);
-                return new CoreWebView2Environment();
-            });
+                    done.SetException(new WebView2RuntimeNotFoundException("No WebView2 runtime in " + folder));
+                else done.SetResult(new CoreWebView2Environment());
+            }, null);
+            return done.Task;
         }
     }
 
