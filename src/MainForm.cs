@@ -233,8 +233,8 @@ namespace Lanlafen
                 {
                     var uri = e.Uri ?? "";
                     // Same-site popups load in the current view, so the cashier stays in one
-                    // window.
-                    if (Links.IsSameSite(uri, cfg.Url)) { e.NewWindow = web.CoreWebView2; return; }
+                    // window. The view has already navigated, so it navigates there instead of being the new window.
+                    if (Links.IsSameSite(uri, cfg.Url)) { e.Handled = true; web.CoreWebView2.Navigate(uri); return; }
                     e.Handled = true;
                     Links.OpenExternal(uri);
                 };
