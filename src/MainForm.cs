@@ -60,12 +60,12 @@ namespace Lanlafen
             }));
 
             // The window mode is applied before the browser starts. The agent starts only after
-            // InitWeb has returned.
+            // InitWeb has returned, and not when InitWeb closed the window.
             Load += async (s, e) =>
             {
                 ApplyFullScreen();
                 await InitWeb();
-                agent.Start(cfg.Url, cfg.AgentToken);
+                if (!quitting) agent.Start(cfg.Url, cfg.AgentToken);
             };
 
             KeyDown += (s, e) =>

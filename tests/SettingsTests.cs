@@ -85,6 +85,7 @@ namespace Lanlafen.Tests
         public void NoWebView2RuntimeShowsMessageAndExitsWithoutPrompt()
         {
             Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", "/nonexistent/webview2");
+            WriteConfig(Site(Token));
             try
             {
                 OnUiThread(() =>
@@ -97,6 +98,9 @@ namespace Lanlafen.Tests
                     Assert.True(f.IsDisposed);
                     Assert.Equal(1, dialogs);
                     Field<NotifyIcon>(f, "tray").Dispose();
+                    // لا تبدأ الطباعة بعد إغلاق النافذة
+                    var agent = Field<PrintAgent>(f, "agent");
+                    try { Assert.Null(Field<object>(agent, "cts")); } finally { agent.Stop(); }
                 });
             }
             finally { Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null); }
