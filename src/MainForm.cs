@@ -233,9 +233,9 @@ namespace Lanlafen
                 {
                     var uri = e.Uri ?? "";
                     // Same-site popups load in the current view, so the cashier stays in one
-                    // window. The view has already navigated, so it navigates there instead of being the new window.
-                    if (Links.IsSameSite(uri, cfg.Url)) { e.Handled = true; web.CoreWebView2.Navigate(uri); return; }
+                    // window. The view has already navigated, so it can't be given as the new window.
                     e.Handled = true;
+                    if (Links.IsSameSite(uri, cfg.Url)) { web.CoreWebView2.Navigate(uri); return; }
                     Links.OpenExternal(uri);
                 };
                 // أي تنقّل خارج الموقع يُلغى ويُفتح خارج البرنامج

@@ -60,19 +60,12 @@ namespace Microsoft.Web.WebView2.Core
     {
         public string Uri { get; internal set; }
         public bool Handled { get; set; }
-        CoreWebView2 newWindow;
-        // As in the real browser, a view that has already navigated can't take the new window.
-        public CoreWebView2 NewWindow
-        {
-            get => newWindow;
-            set => newWindow = value != null && value.history.Count > 0 ? throw new InvalidOperationException("The new window's view has already navigated") : value;
-        }
     }
 
     public class CoreWebView2
     {
         readonly WinForms.WebView2 view;
-        internal readonly List<string> history = new List<string>();
+        readonly List<string> history = new List<string>();
         int index = -1, loads;
 
         internal CoreWebView2(WinForms.WebView2 view) { this.view = view; }
@@ -144,9 +137,7 @@ namespace Microsoft.Web.WebView2.Core
         internal void Click(string uri, bool blank)
         {
             if (!blank) { Navigate(uri); return; }
-            var e = new CoreWebView2NewWindowRequestedEventArgs { Uri = uri };
-            NewWindowRequested?.Invoke(this, e);
-            if (!e.Handled && e.NewWindow != null) e.NewWindow.Navigate(uri);
+            NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = uri });
         }
     }
 }
