@@ -55,7 +55,7 @@ namespace Lanlafen
             {
                 // NotifyIcon.Text accepts at most 63 characters. The 8-character prefix plus a
                 // 60-character message makes 68, which is cut to 63.
-                tray.Text = ("تدبير — " + text).Length > 63 ? (("تدبير — " + text)).Substring(0, 63) : "تدبير — " + text;
+                tray.Text = ("تدبير — " + text).Length > 63 ? ("تدبير — " + text).Substring(0, 63) : "تدبير — " + text;
                 if (isError) tray.ShowBalloonTip(5000, "تدبير — الطباعة", text, ToolTipIcon.Warning);
             }));
 
