@@ -293,20 +293,20 @@ namespace Lanlafen
             using (var f = new Form { Text = "إعدادات الطباعة المباشرة", RightToLeft = RightToLeft.Yes, RightToLeftLayout = true, Size = new Size(520, 300), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterParent, Font = new Font("Segoe UI", 10) })
             {
                 var info = new Label { Text = "من تدبير: الطابعات والطباعة ← أجهزة الطباعة ← إنشاء رمز جهاز، ثم الصق الرمز هنا. بعدها تُطبع الفواتير وتذاكر المطبخ تلقائياً بدون نافذة طباعة.", Left = 16, Top = 12, Width = 470, Height = 64 };
-                var l1 = new Label { Text = "رمز جهاز الطباعة:", Left = 16, Top = 84, Width = 470 };
-                var t = new TextBox { Left = 16, Top = 108, Width = 470, Text = cfg.AgentToken, RightToLeft = RightToLeft.No };
-                var l2 = new Label { Text = "رابط تدبير:", Left = 16, Top = 140, Width = 470 };
-                var u = new TextBox { Left = 16, Top = 164, Width = 470, Text = cfg.Url, RightToLeft = RightToLeft.No };
+                var tokenLabel = new Label { Text = "رمز جهاز الطباعة:", Left = 16, Top = 84, Width = 470 };
+                var tokenBox = new TextBox { Left = 16, Top = 108, Width = 470, Text = cfg.AgentToken, RightToLeft = RightToLeft.No };
+                var urlLabel = new Label { Text = "رابط تدبير:", Left = 16, Top = 140, Width = 470 };
+                var urlBox = new TextBox { Left = 16, Top = 164, Width = 470, Text = cfg.Url, RightToLeft = RightToLeft.No };
                 var ok = new Button { Text = "حفظ", Left = 16, Top = 204, Width = 120, DialogResult = DialogResult.OK };
-                f.Controls.AddRange(new Control[] { info, l1, t, l2, u, ok });
+                f.Controls.AddRange(new Control[] { info, tokenLabel, tokenBox, urlLabel, urlBox, ok });
                 f.AcceptButton = ok;
                 if (f.ShowDialog(this) != DialogResult.OK) return;
-                var newUrl = u.Text.Trim().TrimEnd('/');
+                var newUrl = urlBox.Text.Trim().TrimEnd('/');
                 // A rejected URL discards the whole dialog, including the token.
                 if (!newUrl.StartsWith("https://")) { MessageBox.Show("الرابط يجب أن يبدأ بـ https://", "تدبير"); return; }
                 bool urlChanged = newUrl != cfg.Url;
                 // Stored trimmed. Save encrypts it.
-                cfg.AgentToken = t.Text.Trim();
+                cfg.AgentToken = tokenBox.Text.Trim();
                 cfg.Url = newUrl;
                 cfg.Save();
                 // The agent is restarted with the saved values even when nothing changed.
