@@ -108,14 +108,14 @@ namespace Microsoft.Web.WebView2.Core
                 if (n != loads) return;
                 var html = t.IsFaulted ? null : t.Result;
                 var m = Regex.Match(html ?? "", @"<title[^>]*>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-                DocumentTitle = html == null ? uri : m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value.Trim()) : uri;
+                DocumentTitle = m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value.Trim()) : uri;
                 var links = new List<Tuple<string, string, bool>>();
                 foreach (Match a in Regex.Matches(html ?? "", @"<a\b([^>]*)>(.*?)</a>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
                 {
                     var href = Regex.Match(a.Groups[1].Value, @"href\s*=\s*""([^""]*)""");
                     if (!href.Success) continue;
                     var target = WebUtility.HtmlDecode(href.Groups[1].Value);
-                    if (System.Uri.TryCreate(new Uri(uri), target, out var abs)) target = abs.AbsoluteUri;
+                    if (Uri.TryCreate(new Uri(uri), target, out var abs)) target = abs.AbsoluteUri;
                     links.Add(Tuple.Create(target, WebUtility.HtmlDecode(Regex.Replace(a.Groups[2].Value, "<[^>]*>", "")).Trim(),
                         Regex.IsMatch(a.Groups[1].Value, @"target\s*=\s*""_blank""")));
                 }
